@@ -74,6 +74,7 @@ namespace TorneRen
                 {
                     finalOutput.AppendLine("[CERT_ERROR] Certificate not found.");
                     Console.WriteLine("[CERT_ERROR] Certificate not found.");
+                    File.WriteAllText("output.txt", finalOutput.ToString());
                     return;
                 }
                 handler.ClientCertificates.Add(cert);
@@ -122,7 +123,7 @@ namespace TorneRen
             }
 
             string issuerKeyword = args[1];
-            string[] xmlFiles = args[2..];
+            string[] xmlFiles = args.Skip(2).ToArray();
             foreach (string xmlFile in xmlFiles)
             {
                 // Every file is checked before any request goes out. A missing path or a name not
@@ -161,7 +162,7 @@ namespace TorneRen
                 // sent stay sent.
                 string issuerCui = document.Descendants(cbc + "CompanyID").Select(e => e.Value.Trim()).FirstOrDefault(v => v.Length >= 2 && v.All(char.IsDigit))
                     ?? throw new InvalidDataException("Could not determine issuer CUI from " + xmlFile);
-                string endpoint = "https://webserviceapl.anaf.ro/test/FCTEL/rest/upload?standard=UBL&cif=" + Uri.EscapeDataString(issuerCui);
+                string endpoint = (Environment.GetEnvironmentVariable("TORNEREN_ANAF_URL") ?? "https://webserviceapl.anaf.ro") + "/test/FCTEL/rest/upload?standard=UBL&cif=" + Uri.EscapeDataString(issuerCui);
                 Console.WriteLine($"Sending {Path.GetFileName(xmlFile)} to ANAF TEST ({new Uri(endpoint).Host}/test/...)");
                 using var content = new ByteArrayContent(File.ReadAllBytes(xmlFile));
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/xml");
@@ -366,7 +367,9 @@ namespace TorneRen
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // SystemAware scales the forms to the system DPI when the process starts.
+#if NET
             Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
 
         }
     }

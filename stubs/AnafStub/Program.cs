@@ -14,7 +14,10 @@ namespace AnafStub
         static readonly XNamespace ubl = "urn:oasis:names:specification:ubl:schema:xsd:Invoice-2";
         static readonly XNamespace cbc = "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2";
         static readonly XNamespace cac = "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2";
-        // Upload i (from 0) has the upload index 5000001 + i and the download id 3000001 + i.
+        // Upload i (from 0) has the upload index FirstUploadIndex + i and the download id
+        // FirstDownloadId + i.
+        const long FirstUploadIndex = 5000001;
+        const long FirstDownloadId = 3000001;
         static readonly List<byte[]> uploads = new List<byte[]>();
 
         static void Main(string[] args)
@@ -49,15 +52,15 @@ namespace AnafStub
                 if (cif == "" || !cif.All(char.IsDigit))
                     return Text(400, "text/plain", "cif trebuie sa contina doar cifre.");
                 uploads.Add(received);
-                return Text(200, "application/xml", $"<header xmlns=\"mfp:anaf:dgti:spv:respUploadFisier:v1\" dateResponse=\"{DateTime.Now:yyyyMMddHHmm}\" ExecutionStatus=\"0\" index_incarcare=\"{5000000 + uploads.Count}\"/>");
+                return Text(200, "application/xml", $"<header xmlns=\"mfp:anaf:dgti:spv:respUploadFisier:v1\" dateResponse=\"{DateTime.Now:yyyyMMddHHmm}\" ExecutionStatus=\"0\" index_incarcare=\"{FirstUploadIndex + uploads.Count - 1}\"/>");
             }
-            if (operation == "GET stareMesaj" && Known(request.QueryString["id_incarcare"], 5000001) is int upload)
-                return Text(200, "application/xml", $"<header xmlns=\"mfp:anaf:dgti:efactura:stareMesajFactura:v1\" stare=\"ok\" id_descarcare=\"{3000001 + upload}\"/>");
-            if (operation == "GET descarcare" && Known(request.QueryString["id"], 3000001) is int download)
+            if (operation == "GET stareMesaj" && Known(request.QueryString["id_incarcare"], FirstUploadIndex) is int upload)
+                return Text(200, "application/xml", $"<header xmlns=\"mfp:anaf:dgti:efactura:stareMesajFactura:v1\" stare=\"ok\" id_descarcare=\"{FirstDownloadId + upload}\"/>");
+            if (operation == "GET descarcare" && Known(request.QueryString["id"], FirstDownloadId) is int download)
             {
                 var zip = new MemoryStream();
                 using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-                using (Stream entry = archive.CreateEntry((5000001 + download) + ".xml").Open())
+                using (Stream entry = archive.CreateEntry((FirstUploadIndex + download) + ".xml").Open())
                     entry.Write(uploads[download], 0, uploads[download].Length);
                 return (200, "application/zip", zip.ToArray());
             }

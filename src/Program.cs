@@ -75,6 +75,7 @@ namespace TorneRen
                     finalOutput.AppendLine("[CERT_ERROR] Certificate not found.");
                     Console.WriteLine("[CERT_ERROR] Certificate not found.");
                     File.WriteAllText("output.txt", finalOutput.ToString());
+                    store?.Close();
                     return;
                 }
                 handler.ClientCertificates.Add(cert);

@@ -104,7 +104,7 @@ namespace TorneRen
                 else
                 {
                     ByteArrayContent xmlContent = LoadXml(arguments.xmlFile, "text/plain");
-                    await TrySendGETPdfRequest(client, arguments.url, xmlContent, arguments.pdfFile);
+                    await TrySendPOSTPdfRequest(client, arguments.url, xmlContent, arguments.pdfFile);
                 }
             }
             // output.txt is written to the current working directory and replaces the earlier
@@ -328,7 +328,7 @@ namespace TorneRen
                 Console.Write(ex.StackTrace);
             }
         }
-        private static async Task TrySendGETPdfRequest(HttpClient client, string url, ByteArrayContent xmlContent, string pdfDest)
+        private static async Task TrySendPOSTPdfRequest(HttpClient client, string url, ByteArrayContent xmlContent, string pdfDest)
         {
             try
             {

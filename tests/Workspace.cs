@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 namespace TorneRen.Tests
 {
@@ -17,7 +18,12 @@ namespace TorneRen.Tests
             Directory.CreateDirectory(Dir);
             if (!withCertificate)
                 return;
-            Exec("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 30 -subj \"/CN=Firma Test/O=certSIGN Test CA\"");
+            // Mono finds no private key for a certificate whose key's private exponent is shorter
+            // than its modulus (a few keys in a hundred), so such a key is made again.
+            do
+                Exec("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 30 -subj \"/CN=Firma Test/O=certSIGN Test CA\"");
+            while (Regex.Match(Exec("openssl", "rsa -in k.pem -noout -text").Console, "privateExponent:([0-9a-f:\\s]*)").Groups[1].Value
+                .Split(':').Select(b => b.Trim()).SkipWhile(b => b == "00").Count() != 256);
             Exec("openssl", "pkcs12 -export -in c.pem -inkey k.pem -out c.pfx -passout pass:parola -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
             Exec("certmgr", "-add -c -p parola My c.pfx");
         }
